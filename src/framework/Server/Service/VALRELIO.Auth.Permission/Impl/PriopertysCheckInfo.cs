@@ -1,0 +1,310 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using VALRELIO.Auth.Service;
+using VALRELIO.Runtime.Biz.Query;
+using VALRELIO.Runtime.EntityService.Conditions;
+using VALRELIO.Runtime.Metadata.Model.Condition;
+using VALRELIO.Runtime.Metadata.Engine;
+using VALRELIO.Runtime.Metadata.Model.Entity;
+using VALRELIO.Runtime.DataObject.Entity;
+using VALRELIO.Runtime.Common;
+using VALRELIO.Runtime.Common.Logging;
+
+
+namespace VALRELIO.Auth.Permission.Impl
+{
+    public class PropertysCheckInfo
+    {
+        private List<string> _simpleCheckPropertyNames;
+        private List<string> _complexCheckPropertyNames;
+        private List<string> _linkPropertyNames;
+        private List<string> _changePropertyNames;
+        private VALRELIOEntity value;
+
+        public VALRELIOEntity Value
+        {
+            get { return value; }
+        }
+
+        public PropertysCheckInfo(VALRELIOEntity entity)
+        {
+            this.value = entity;
+            IPersistentEntityInfo entityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName());
+
+            _changePropertyNames = entity.GetChangeSummary().ChangedProperties.ToList();
+
+            _complexCheckPropertyNames = entityInfo.GetAllLinkProperties().Select(e => e.Name).ToList();
+
+            _linkPropertyNames = entityInfo.GetAllLinkProperties().Select(e => e.Name).ToList();
+
+            _simpleCheckPropertyNames = new List<string>();
+
+            foreach (IPropertyInfo pi in entityInfo.GetAllProperties())
+            {
+                if (_complexCheckPropertyNames.Contains(pi.Name))
+                {
+                    continue;
+                }
+
+                if (entity.GetChangeSummary().ChangedProperties.ToList().Contains(pi.Name))
+                {
+                    _simpleCheckPropertyNames.Add(pi.Name);
+                }
+                else
+                {
+                    _complexCheckPropertyNames.Add(pi.Name);
+                }
+            }
+
+        }
+
+        internal void AddsimpleCheckPropertyName(string propertyName)
+        {
+            _simpleCheckPropertyNames.Add(propertyName);
+        }
+
+        internal void AddComplexPropertyName(string propertyName)
+        {
+            _complexCheckPropertyNames.Add(propertyName);
+        }
+
+        public string[] simpleCheckPropertyNames
+        {
+            get { return _simpleCheckPropertyNames.ToArray(); }
+        }
+
+        public string[] complexCheckPropertyNames
+        {
+            get { return _complexCheckPropertyNames.ToArray(); }
+        }
+
+        public string[] LinkPropertyNames
+        {
+            get { return _linkPropertyNames.ToArray(); }
+        }
+
+        public string[] ChangePropertyNames
+        {
+            get { return _changePropertyNames.ToArray(); }
+        }
+
+
+        internal IPersistentEntityInfo GetEntityInfo(PermissionCheckDataBuilder bcd, string conditionOpreator)
+        {
+
+            string prop = conditionOpreator.IndexOf(".") > 0
+                              ? conditionOpreator.Substring(0, conditionOpreator.IndexOf("."))
+                              : conditionOpreator;
+            if (!_linkPropertyNames.Contains(prop))
+            {
+                prop = null;
+            }
+            if (prop != null && _changePropertyNames.Contains(prop))
+            {
+                return MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(bcd.Entity[prop].DataType.FullTypeName);
+            }
+            else
+            {
+                return bcd.Entity;
+            }
+        }
+    
+
+        internal static string getKeyNameByName(IPersistentEntityInfo entityInfo,string propertyPath)
+        {
+            IPropertyInfo propertyInfo = null;
+            string[] propertyPaths = propertyPath.Split('.');
+            string prop = propertyPaths[0];
+            var index = 0;
+            foreach (var item in propertyPaths)
+            {
+                propertyInfo = entityInfo[item];
+                if (propertyInfo is ILinkPropertyInfo)
+                {
+                    entityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(propertyInfo.DataType.FullTypeName);
+
+                    if (index == propertyPaths.Length - 1)
+                    {
+                        if (propertyPath.IndexOf(".") > 0)
+                        {
+                            return propertyPath.Replace(prop + ".", "") + "." + entityInfo.EntityKey.PropertyName; ;
+                        }
+                        else
+                        {
+                            return propertyPath.Replace(prop, "") + entityInfo.EntityKey.PropertyName; ;
+                        }
+                    }
+                }
+                index++;
+            }
+
+            if (propertyPath.IndexOf(".") > 0)
+            {
+                return propertyPath.Replace(prop + ".", "");
+            }
+            else
+            {
+                return propertyPath.Replace(prop, "");
+            }
+        }
+
+        
+
+
+        /// <summary>
+        /// 权限条件转换器
+        /// </summary>
+        internal class PersistentEntityAuthorizeTranslator : AuthorizeTranslator
+        {
+            private static IGTPLog logger = VALRELIOLogManager.GetLogger<PersistentEntityAuthorizeTranslator>();
+
+            public Filter Translate(AuthorizeInfo authorizeInfo, PermissionCheckDataBuilder builder,PropertysCheckInfo pcinfo)
+            {
+                if (authorizeInfo.Conditions == null)
+                {
+                    return null;
+                }
+
+                Filter result = TranslateAuthorizeConditionGroup(authorizeInfo.Conditions, builder,pcinfo);
+
+                return result;
+            }
+
+            private Filter TranslateAuthorizeConditionGroup(AuthorizeConditionGroup conditionGroup, PermissionCheckDataBuilder builder,PropertysCheckInfo pcinfo)
+            {
+                Filter groupFilter = null;
+                Filter conditionFilter = null;
+
+                for (IAuthRelation current = conditionGroup.FirstCondition; current != null; current = current.Next)
+                {
+                    if (!current.IsFirstCondition)
+                    {
+                        switch (current.Relation)
+                        {
+                            case AuthConditionRelation.AND:
+                                builder.AppendExpression(" && ");
+                                break;
+                            case AuthConditionRelation.OR:
+                                builder.AppendExpression(" || ");
+                                break;
+                        }
+                    }
+                    if (current.IsGroup)
+                    {
+                        var g = (AuthorizeConditionGroup)current;
+                        if (g.FirstCondition == null)
+                        {
+                            builder.AppendExpression("(true)");
+                        }
+                        else
+                        {
+                            builder.AppendExpression("(");
+                            conditionFilter = TranslateAuthorizeConditionGroup((AuthorizeConditionGroup)current, builder,pcinfo);
+                            builder.AppendExpression(")");
+                        }
+
+                    }
+                    else
+                    {
+                        conditionFilter = TranslateAuthorizeCondition((AuthorizeCondition)current, builder,pcinfo);
+                    }
+                    switch (current.Relation)
+                    {
+                        case AuthConditionRelation.AND:
+                            {
+                                groupFilter = groupFilter & conditionFilter;
+                                break;
+                            }
+                        case AuthConditionRelation.OR:
+                            {
+                                groupFilter = groupFilter | conditionFilter;
+                                break;
+                            }
+                    }
+                }
+                return groupFilter;
+            }
+
+            private static GroupFilterType GetGroupFilterType(AuthConditionRelation relation)
+            {
+                AuthConditionRelation relation2 = relation;
+                if (relation2 != AuthConditionRelation.AND)
+                {
+                    return GroupFilterType.OR;
+                }
+                return GroupFilterType.AND;
+            }
+
+            private Filter TranslateAuthorizeCondition(AuthorizeCondition condition, PermissionCheckDataBuilder builder,PropertysCheckInfo pcinfo)
+            {
+                bool SimpleChecking = false;
+                switch (condition.OP)
+                {
+                    case AuthConditionRelation.BEYOND:
+                    case AuthConditionRelation.InterSect:
+                    case AuthConditionRelation.NotOperator:
+                        {
+                            SimpleChecking = false;
+                            break;
+                        }
+                    default:
+                        {
+                            SimpleChecking = true;
+                            break;
+                        }
+                }
+
+                if (pcinfo != null && pcinfo.Value.GetEntityState() == EntityState.Deleted)
+                {
+                    SimpleChecking = false;
+                }
+
+                string propertyName = condition.Operater;
+
+                DateTime now1 = DateTime.Now;
+                var sessionId = logger.BeginWriteTraceLog(LogLevel.DEBUG, "开始获取脚本引擎函数数据");
+                object value = GetConditionValue(condition);
+                logger.EndWriteTraceLog(sessionId, LogLevel.DEBUG, m => m("获取脚本引擎数据结束.耗时:{0}", DateTime.Now - now1));
+                if (SimpleChecking)
+                {
+                    int argIndex = builder.ArgumentCount;
+                    builder.AppendExpression(string.Format(" checkPermission(entity, '{0}', param{1}, param{2}) ", condition.Operater, argIndex, argIndex + 1));
+                    builder.AddArgument("param" + argIndex, condition.OP);
+                    builder.AddArgument("param" + (argIndex + 1), value);
+                }
+                else
+                {
+                    bool deletedLabelChecking = false;
+                    if (pcinfo != null && pcinfo.Value.GetEntityState() == EntityState.Deleted && condition.OptRuleInfo.Label.LabelId == 4)
+                    {
+                        deletedLabelChecking = true;
+                    }
+                    ComplexCheckData complexCheckData = new ComplexCheckData(condition, pcinfo, value, builder, deletedLabelChecking);
+                    var key = builder.AddComplextChecking(complexCheckData);
+                    builder.AppendExpression(string.Format("results['{0}']", key));
+                }
+
+                if (value is PartialFilter)
+                {
+                    if (builder.Entity.EntityKey.PropertyName.Equals(propertyName))
+                    {
+                        propertyName = "";
+                    }
+                    var p = new PartialFilter((PartialFilter)value);
+                    Filter filter = p.ToFilter(propertyName);
+                    builder.AddPropertyNames(p.PropertyNames);
+                    return filter;
+                }
+
+                OperatorType operatorType = PersistentUtility.GetOperatorType(condition.OP);
+
+                return Filter.New(propertyName, operatorType, value);
+            }
+
+        }
+
+        internal delegate bool CheckPermissionForScriptDelegate(IEntity entity, IPersistentEntityInfo entityInfo, string propertyPath, AuthConditionRelation op, object value);
+
+    }
+}
