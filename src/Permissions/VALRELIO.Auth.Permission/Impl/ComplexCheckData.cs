@@ -3,7 +3,6 @@ using System.Linq;
 
 using VALRELIO.Runtime.Metadata.Engine;
 using VALRELIO.Runtime.Metadata.Model.Entity;
-using VALRELIO.Runtime.Metadata.Model.DataType;
 
 using VALRELIO.Auth.Service;
 using VALRELIO.Runtime.Biz.Query;
