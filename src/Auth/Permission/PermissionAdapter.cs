@@ -23,7 +23,7 @@ namespace VALRELIO.Auth.Permission
         {
             get 
             {
-                return new DefaultAuthOptServiceAdapter();
+                return RuntimeResolver.ThreadLocalMode && _staticThreadInstance != null ? _staticThreadInstance : new DefaultAuthOptServiceAdapter();
             }
 
             set
