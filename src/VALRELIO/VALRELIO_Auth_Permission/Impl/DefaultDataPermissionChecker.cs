@@ -349,6 +349,8 @@ namespace VALRELIO.Auth.Permission.Impl
             IScriptContext context = ScriptEngineManager.Manager.CreateContext();
             context.AllowClr = true;
             context.SetParameter("entity", entity);
+            PropertysCheckInfo.CheckPermissionForScriptDelegate checkPermission = PropertysCheckInfo.CheckPermissionForScript;
+            context.SetParameter("checkPermission", new Func<IEntity, string, AuthConditionRelation, object, bool>((e, path, op, v) => checkPermission(e, EntityInfo as IPersistentEntityInfo, path, op, v)));
             context.SetParameters(pd.Arguments);
 
             IList<ComplexCheckData> complexCheckData = pd.ComplexCheckingData;

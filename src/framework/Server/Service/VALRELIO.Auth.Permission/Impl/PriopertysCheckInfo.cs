@@ -1,4 +1,7 @@
 using System;
+using System.Collections;
+using System.ComponentModel;
+using System.Globalization;
 using System.Collections.Generic;
 using System.Linq;
 using VALRELIO.Auth.Service;
@@ -305,6 +308,44 @@ namespace VALRELIO.Auth.Permission.Impl
         }
 
         internal delegate bool CheckPermissionForScriptDelegate(IEntity entity, IPersistentEntityInfo entityInfo, string propertyPath, AuthConditionRelation op, object value);
+
+        /// <summary>
+        /// 脚本中的 checkPermission：按关系比较实体在属性路径上的值与权限值，关联实体按主键比较
+        /// </summary>
+        internal static bool CheckPermissionForScript(IEntity entity, IPersistentEntityInfo entityInfo, string propertyPath, AuthConditionRelation op, object value)
+        {
+            object actual = PersistentUtility.GetEntityValue(entity, propertyPath);
+            if (actual is IEntity)
+            {
+                actual = ((IEntity)actual).GetEntityKey().Value;
+            }
+            switch (PersistentUtility.GetOperatorType(op))
+            {
+                case OperatorType.Equal: return CompareValue(actual, value) == 0;
+                case OperatorType.NotEqual: return CompareValue(actual, value) != 0;
+                case OperatorType.GreaterThan: return CompareValue(actual, value) > 0;
+                case OperatorType.GreaterThanEqual: return CompareValue(actual, value) >= 0;
+                case OperatorType.LessThan: return CompareValue(actual, value) < 0;
+                case OperatorType.LessThanEqual: return CompareValue(actual, value) <= 0;
+                case OperatorType.In: return ((IEnumerable)value).Cast<object>().Any(v => CompareValue(actual, v) == 0);
+                case OperatorType.NotIn: return !((IEnumerable)value).Cast<object>().Any(v => CompareValue(actual, v) == 0);
+                default: throw new NotSupportedException("不支持的操作符");
+            }
+        }
+
+        /// <summary>
+        /// 把权限值转换为实体值的类型后比较
+        /// </summary>
+        private static int CompareValue(object actual, object value)
+        {
+            if (actual == null || value == null)
+            {
+                return actual == value ? 0 : (actual == null ? -1 : 1);
+            }
+            object expected = value.GetType() == actual.GetType() ? value
+                : TypeDescriptor.GetConverter(actual.GetType()).ConvertFromInvariantString(Convert.ToString(value, CultureInfo.InvariantCulture));
+            return ((IComparable)actual).CompareTo(expected);
+        }
 
     }
 }
