@@ -131,7 +131,7 @@ namespace VALRELIO.Auth.Permission
             }
             try
             {
-                value = Convert.ChangeType(rawValue, targetType);
+                value = targetType == typeof(Guid) ? new Guid(rawValue) : Convert.ChangeType(rawValue, targetType);
             }
             catch (FormatException fe)
             {
