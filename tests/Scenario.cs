@@ -78,11 +78,6 @@ namespace VALRELIO.Auth.Permission.Tests
         {
             return "loaded";
         }
-
-        public string Ping()
-        {
-            return "pong";
-        }
     }
 
     /// <summary>
@@ -119,6 +114,7 @@ namespace VALRELIO.Auth.Permission.Tests
             AddItem("Query", null, AuthItemLabel.Query, "Query");
             AddItem("Save", "保存", AuthItemLabel.Edit, "Save");
             AddItem("Delete", "删除", AuthItemLabel.Edit, "Delete", "DeleteByKey", "Custom", "Move");
+            AddItem("Export", null, AuthItemLabel.None);
             engine.Register(Form);
 
             EntitySessionFactory.GetSessionFactory("default", true).GetSession().ExecuteNonQuery(
