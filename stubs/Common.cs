@@ -44,11 +44,6 @@ namespace VALRELIO.Runtime.Common
             get { return ErrorCodePrefix + _errorCode.Split('$')[0]; }
         }
 
-        public object[] Parameters
-        {
-            get { return _parameters; }
-        }
-
         public override string Message
         {
             get

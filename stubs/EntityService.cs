@@ -61,12 +61,7 @@ namespace VALRELIO.Runtime.EntityService.Entity
 
         public static IEntitySessionFactory GetSessionFactory(string dataSourceName, bool create)
         {
-            IEntitySessionFactory factory;
-            if (create)
-            {
-                return _factories.GetOrAdd(dataSourceName, n => new EntitySessionFactory(n));
-            }
-            return _factories.TryGetValue(dataSourceName, out factory) ? factory : null;
+            return _factories.GetOrAdd(dataSourceName, n => new EntitySessionFactory(n));
         }
 
         public EntitySession GetSession()

@@ -37,12 +37,7 @@ namespace VALRELIO.Runtime.Scripts
 
         public IScriptEngine GetScriptEngine(string name, bool create)
         {
-            IScriptEngine engine;
-            if (create)
-            {
-                return _engines.GetOrAdd(name, n => new JintScriptEngine());
-            }
-            return _engines.TryGetValue(name, out engine) ? engine : null;
+            return _engines.GetOrAdd(name, n => new JintScriptEngine());
         }
 
         public IScriptContext CreateContext()

@@ -117,7 +117,8 @@ namespace VALRELIO.Auth.Permission.Tests
             AddItem("Export", null, AuthItemLabel.None);
             engine.Register(Form);
 
-            EntitySessionFactory.GetSessionFactory("default", true).GetSession().ExecuteNonQuery(
+            ServiceFactory.SetServiceDataSourceName("Demo.Order", "orders");
+            EntitySessionFactory.GetSessionFactory("orders", true).GetSession().ExecuteNonQuery(
                 "CREATE TABLE dept (code TEXT PRIMARY KEY); INSERT INTO dept VALUES ('D1'), ('D2');"
                 + "CREATE TABLE orders (id INTEGER PRIMARY KEY, dept_code TEXT, amount NUMERIC);"
                 + "INSERT INTO orders VALUES (1, 'D1', 5000), (2, 'D2', 800), (3, 'D2', 3000);");
