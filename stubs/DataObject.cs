@@ -108,12 +108,7 @@ namespace VALRELIO.Runtime.DataObject.Entity
         public static bool CheckKeyType(object valueOrType, bool throwOnFailure)
         {
             Type type = valueOrType as Type ?? (valueOrType == null ? null : valueOrType.GetType());
-            bool result = type == typeof(string) || type == typeof(int) || type == typeof(long) || type == typeof(Guid);
-            if (!result && throwOnFailure)
-            {
-                throw new VALRELIODataException("000003$NOT_SUPPORT_KEY_TYPE", type);
-            }
-            return result;
+            return type == typeof(string) || type == typeof(int) || type == typeof(long) || type == typeof(Guid);
         }
     }
 

@@ -1,7 +1,6 @@
 // 替身（stand-in）：VALRELIO 平台的业务服务部分（VALRELIO.Runtime.Biz.Service）。
 using System.Collections.Concurrent;
 using System.Reflection;
-using System.Runtime.ExceptionServices;
 using AopAlliance.Aop;
 using AopAlliance.Intercept;
 
@@ -62,15 +61,7 @@ namespace VALRELIO.Runtime.Biz.Service
 
         public object Proceed()
         {
-            try
-            {
-                return Method.Invoke(_target, Arguments);
-            }
-            catch (TargetInvocationException e)
-            {
-                ExceptionDispatchInfo.Capture(e.InnerException).Throw();
-                throw;
-            }
+            return Method.Invoke(_target, Arguments);
         }
     }
 }
