@@ -33,10 +33,10 @@ namespace VALRELIO.Auth.Permission.Tests
             Criteria criteria = Query("Demo.OrderQuery");
             Match join = Regex.Match(criteria.JoinSneppet, "^inner join dept as \"(pmi-?\\d+)\" on \"o\".dept_code = \"\\1\".code\\s*$");
             Assert.True(join.Success, criteria.JoinSneppet);
-            Assert.Equal(join.Groups[1].Value + ".code = 'D1' OR o.amount <= 1000", criteria.Condition.ToString());
+            Assert.Equal("\"" + join.Groups[1].Value + "\".code = 'D1' OR o.amount <= 1000", criteria.Condition.ToString());
 
             criteria = Query("Demo.OrderJoinQuery");
-            Assert.Equal("d.code = 'D1' OR o.amount <= 1000", criteria.Condition.ToString());
+            Assert.Equal("\"d\".code = 'D1' OR o.amount <= 1000", criteria.Condition.ToString());
             Assert.Equal("", criteria.JoinSneppet);
         }
 

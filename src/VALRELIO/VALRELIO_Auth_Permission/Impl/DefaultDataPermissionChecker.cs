@@ -202,7 +202,7 @@ namespace VALRELIO.Auth.Permission.Impl
                             logger.WriteTraceLog(LogLevel.DEBUG, string.Format("实体[{0}]中不存在属性名称为[{1}]的属性", parentEntityInfo.FullName, section));
                             throw new VALRELIOMetadataException("000012$CAN_NOT_FIND_PROPERTY", parentEntityInfo.FullName, section);
                         }
-                        propertyPathAliasMap.Add(parentPath, parentAlias + "." + propertyColumn);
+                        propertyPathAliasMap.Add(parentPath, "\"" + parentAlias + "\"." + propertyColumn);
                     }
                 }
 
