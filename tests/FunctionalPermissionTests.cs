@@ -29,11 +29,15 @@ namespace VALRELIO.Auth.Permission.Tests
         }
 
         [Fact]
-        public void UserWithoutPermission_IsDenied_WithUserFormAndItemAlias()
+        public void UserWithoutPermissionOrSession_IsDenied_WithUserFormAndItemAlias_AndLeavesNoScope()
         {
             Scenario.SignIn("bob");
             var e = Scenario.Denied<VALRELIOPermissionException>("PMS000001", () => Scenario.Invoke(Scenario.Orders, "Delete", 1));
             Assert.Equal("当前用户【bob】没有执行【订单.删除】的功能权限", e.Message);
+            Assert.Null(AuthCodeScope.Current);
+            DataContextManager.SessionContext = null;
+            e = Scenario.Denied<VALRELIOPermissionException>("PMS000001", () => Scenario.Invoke(Scenario.Orders, "Delete", 1));
+            Assert.Equal("当前用户【】没有执行【订单.删除】的功能权限", e.Message);
         }
 
         [Fact]
@@ -54,6 +58,8 @@ namespace VALRELIO.Auth.Permission.Tests
             var e = Scenario.Denied<VALRELIOPermissionException>("PMS000001", () => Scenario.Invoke(Scenario.Orders, "Load", 1, key));
             Assert.Contains("订单.删除", e.Message);
             Assert.Equal("custom", Scenario.Invoke(Scenario.Orders, "Custom", 3));
+            Assert.NotEqual(new UIObjectAuthKey { BizComponentName = "Demo.OrderForm", PageName = "OrderPage" },
+                new UIObjectAuthKey { BizComponentName = "Demo.OrderForm", PageName = "OrderPage", PageAction = "Edit" });
 
             Scenario.SignIn("alice");
             Assert.Equal("moved", Scenario.Invoke(Scenario.Orders, "Move", "not a key", 1));
@@ -85,11 +91,15 @@ namespace VALRELIO.Auth.Permission.Tests
         }
 
         [Fact]
-        public void ExplicitScope_AnswersForTheSignedInUser_AndRejectsACodeWithoutDot()
+        public void ExplicitScope_AnswersForTheSignedInUser_OutlivesAnEmptyInnerScope_AndRejectsACodeWithoutDot()
         {
             Scenario.SignIn("alice");
-            using (new AuthCodeScope("Demo.OrderForm.Query"))
+            using (var scope = new AuthCodeScope("Demo.OrderForm.Query"))
             {
+                using (new AuthCodeScope(""))
+                {
+                }
+                Assert.Same(scope, AuthCodeScope.Current);
                 Assert.True(PermissionUtils.PermissionAssert(Scenario.Item("Query")));
                 Assert.False(PermissionUtils.PermissionAssert(Scenario.Item("Export")));
                 Assert.Equal(new[] { "Dept.Code", "Amount" }, PermissionUtils.GetPermissionData(Scenario.Item("Query")).Operators);

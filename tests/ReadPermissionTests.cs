@@ -38,6 +38,14 @@ namespace VALRELIO.Auth.Permission.Tests
             criteria = Query("Demo.OrderJoinQuery");
             Assert.Equal("\"d\".code = 'D1' OR o.amount <= 1000", criteria.Condition.ToString());
             Assert.Equal("", criteria.JoinSneppet);
+
+            Grant("names", "Query", Where(AuthConditionRelation.AND, C("Dept.Code", AuthConditionRelation.Equal, "D1"))
+                .Add(AuthConditionRelation.OR, C("Dept.Name", AuthConditionRelation.Equal, "Sales")));
+            SignIn("names");
+            criteria = Query("Demo.OrderQuery");
+            join = Regex.Match(criteria.JoinSneppet, "^inner join dept as \"(pmi-?\\d+)\" on \"o\".dept_code = \"\\1\".code\\s*$");
+            Assert.True(join.Success, criteria.JoinSneppet);
+            Assert.Equal("\"" + join.Groups[1].Value + "\".code = 'D1' OR \"" + join.Groups[1].Value + "\".name = 'Sales'", criteria.Condition.ToString());
         }
 
         [Fact]
@@ -90,11 +98,12 @@ namespace VALRELIO.Auth.Permission.Tests
         }
 
         [Fact]
-        public void ValueThatDoesNotConvert_RaisesPMS000003()
+        public void FilterForRead_ValueThatDoesNotConvert_RaisesPMS000003_AndNoAuthorizationPMS000002()
         {
             Grant("badvalue", "Query", Where(AuthConditionRelation.AND, C("Amount", AuthConditionRelation.Equal, "much")));
             var e = Denied<VALRELIOPermissionException>("PMS000003", () => PermissionUtils.GetPermissionFilterForRead("badvalue", "Demo.OrderForm.Query"));
             Assert.Equal("权限过滤条件的值【much】无法转换为类型【System.Decimal】", e.Message);
+            Denied<VALRELIOPermissionException>("PMS000002", () => PermissionUtils.GetPermissionFilterForRead("bob", "Demo.OrderForm.Query"));
         }
 
         [Fact]

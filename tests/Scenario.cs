@@ -94,6 +94,7 @@ namespace VALRELIO.Auth.Permission.Tests
             IMetadataEngine engine = MetadataEngineFactory.Engine;
             var dept = new PersistentEntityInfo("Demo.Dept", "dept", "Code");
             dept.Properties.Add(new PersistentPropertyInfo("Code", "code", BasicDataType.StringType));
+            dept.Properties.Add(new PersistentPropertyInfo("Name", "name", BasicDataType.StringType));
             var order = new PersistentEntityInfo("Demo.Order", "orders", "Id");
             order.Properties.Add(new PersistentPropertyInfo("Id", "id", BasicDataType.IntType));
             order.Properties.Add(new LinkPropertyInfo("Dept", "dept_code", "Demo.Dept"));
@@ -102,6 +103,7 @@ namespace VALRELIO.Auth.Permission.Tests
             order.Properties.Add(new PersistentPropertyInfo("Created", "created", BasicDataType.DateTimeType));
             order.Properties.Add(new PersistentPropertyInfo("Token", "token", BasicDataType.GUIDType));
             order.Properties.Add(new PersistentPropertyInfo("Active", "active", BasicDataType.BooleanType));
+            order.Properties.Add(new LinkPropertyInfo("Origin", "origin_id", "Demo.Order"));
             order.ExtData["BizComp"] = Form.FullName;
             engine.Register(dept);
             engine.Register(order);

@@ -19,26 +19,27 @@ namespace VALRELIO.Auth.Permission.Tests
         }
 
         [Fact]
-        public void KeyCriteriaAndDeletedOrNewEntity_AreCheckedByTheStoredRow()
+        public void KeyCriteriaAndDeletedEntity_AreCheckedByTheStoredRow()
         {
             SignIn("alice");
             Assert.Equal("deleted", Invoke(Orders, "DeleteByKey", KeyCriteria.FromValue(1)));
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "DeleteByKey", KeyCriteria.FromValue(3)));
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(3, "D1", 10m, EntityState.Deleted)));
-            Assert.Equal("saved", Invoke(Orders, "Save", Order(1, "D2", 9000m, EntityState.CreateNew)));
         }
 
         [Fact]
-        public void ChangedEntity_IsCheckedByTheScriptCondition()
+        public void NewOrChangedEntity_IsCheckedByTheScriptCondition()
         {
             SignIn("alice");
+            Assert.Equal("saved", Invoke(Orders, "Save", Order(4, "D1", 3000m, EntityState.CreateNew)));
+            Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(1, "D2", 9000m, EntityState.CreateNew)));
             Assert.Equal("saved", Invoke(Orders, "Save", Order(3, "D1", 3000m)));
             Assert.Equal("saved", Invoke(Orders, "Save", Order(2, "D2", 1000m)));
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(3, "D2", 3000m)));
         }
 
         [Fact]
-        public void CheckPermission_ComparesByEachRelation_AndALinkedEntityByItsKey()
+        public void CheckPermission_ComparesByEachRelation_ALinkedEntityByItsKey_AndAMissingLinkAsNoValue()
         {
             Grant("ops", "Save", Where(AuthConditionRelation.AND, C("Amount", AuthConditionRelation.Greater, "100"))
                 .Add(AuthConditionRelation.AND, C("Amount", AuthConditionRelation.Inferior, "5000"))
@@ -53,6 +54,10 @@ namespace VALRELIO.Auth.Permission.Tests
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(3, "D2", 4999.5m)));
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(3, "D3", 3000m)));
             Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(7, "D1", 3000m)));
+
+            Grant("copier", "Save", Where(AuthConditionRelation.AND, C("Origin.Amount", AuthConditionRelation.Greater, "1000")));
+            SignIn("copier");
+            Denied<VALRELIOPermissionException>("PMS000002", () => Invoke(Orders, "Save", Order(4, "D1", 3000m)));
         }
 
         [Fact]

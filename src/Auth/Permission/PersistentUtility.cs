@@ -29,9 +29,6 @@ namespace VALRELIO.Auth.Permission
                 if (propInfo is ILinkPropertyInfo)
                 {
                     entityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(propInfo.DataType.FullTypeName);
-                    propInfo = entityInfo[props[i + 1]];
-
-                    return propInfo as IColumnMappingPropertyDescriptor;
                 }
             }
             return propInfo as IColumnMappingPropertyDescriptor;
@@ -46,8 +43,9 @@ namespace VALRELIO.Auth.Permission
             {
                 var propName = props[i];
                 val = entity[propName];
-                if (val is IEntity)
-                    entity = (IEntity)val;
+                entity = val as IEntity;
+                if (entity == null && i < props.Length - 1)
+                    val = null;
             }
             return val;
         }

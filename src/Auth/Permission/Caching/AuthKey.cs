@@ -32,7 +32,7 @@ namespace VALRELIO.Auth.Permission.Caching
         {
             return obj != null
                 && obj.GetType() == GetType()
-                && obj.GetHashCode() == GetHashCode();
+                && ((AuthKey)obj).ToKeyString() == ToKeyString();
         }
 
         internal virtual string ToKeyString()
@@ -180,6 +180,7 @@ namespace VALRELIO.Auth.Permission.Caching
             var hashCode = base.GetHashCode();
             hashCode = 29 * (hashCode ^ HashCodeUtility.GetHashCode(_pageName));
             hashCode = 29 * (hashCode ^ HashCodeUtility.GetHashCode(_pageState));
+            hashCode = 29 * (hashCode ^ HashCodeUtility.GetHashCode(_pageAction));
             return hashCode;
         }
 

@@ -80,18 +80,18 @@ namespace VALRELIO.Auth.Permission.Impl
                             if(op != AuthConditionRelation.StudyExpression )
                             {
                                 return fullpath.IndexOf(firstPath + ".") < 0 ? fullpath.Replace(firstPath, "") + entityInfo.EntityKey.PropertyName :
-                                                                    fullpath.Replace(firstPath + ".", "") + "." + entityInfo.EntityKey.PropertyName;
+                                                                    fullpath.Substring(firstPath.Length + 1) + "." + entityInfo.EntityKey.PropertyName;
                             }
                             else
                             {
                                 return fullpath.IndexOf(firstPath + ".") < 0 ? entityInfo.EntityKey.PropertyName :
-                                                                    fullpath.Replace(firstPath + ".", "");
+                                                                    fullpath.Substring(firstPath.Length + 1);
                             }
                     }
                 }
             }
 
-            return fullpath.IndexOf(".") > 0 ? fullpath.Replace(firstPath + ".", "") : fullpath.Replace(firstPath, "");
+            return fullpath.IndexOf(".") > 0 ? fullpath.Substring(firstPath.Length + 1) : fullpath.Replace(firstPath, "");
         }
 
         public IPersistentEntityInfo MainEntityInfo { get; set; }

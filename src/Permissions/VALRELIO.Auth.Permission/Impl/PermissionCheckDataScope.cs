@@ -26,7 +26,7 @@ namespace VALRELIO.Auth.Permission
 
             public override bool Equals(object obj)
             {
-                return obj != null && obj is PermissionDataKey && obj.GetHashCode() == this.GetHashCode();
+                return obj != null && obj is PermissionDataKey && ((PermissionDataKey)obj).MetadataName == this.MetadataName;
             }
 
         }

@@ -204,6 +204,10 @@ namespace VALRELIO.Auth.Permission.Impl
                         }
                         propertyPathAliasMap.Add(parentPath, "\"" + parentAlias + "\"." + propertyColumn);
                     }
+                    else if (propertyInfo is ILinkPropertyInfo)
+                    {
+                        parentEntityInfo = ((ILinkPropertyInfo)propertyInfo).OppositeEntity;
+                    }
                 }
 
             }
@@ -313,7 +317,7 @@ namespace VALRELIO.Auth.Permission.Impl
 
             if (value is VALRELIOEntity) //实体对象
             {
-                if ((value as VALRELIOEntity).GetEntityState() == EntityState.Deleted || (value as VALRELIOEntity).GetEntityState() == EntityState.CreateNew)
+                if ((value as VALRELIOEntity).GetEntityState() == EntityState.Deleted)
                 {
                     return DemandExistRecordByKey((value as VALRELIOEntity).GetEntityKey().Value, throwOnFailure);
                 }

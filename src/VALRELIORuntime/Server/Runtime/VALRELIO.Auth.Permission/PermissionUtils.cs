@@ -197,6 +197,8 @@ namespace VALRELIO.Auth.Permission
             AuthOptService authOptService = new AuthOptService();
 
             AuthorizeInfo authorize = authOptService.GetUserAuthorizeInfo(userid, authItemCode);
+            if (authorize == null)
+                throw new VALRELIOPermissionException(PermissionErrorCode.HAS_NO_DATA_PERMISSION, userid);
 
             IPersistentEntityInfo pei = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(authorize.TypeName);
 

@@ -120,12 +120,12 @@ namespace VALRELIO.Auth.Permission
         {
             _authOptServiceAdapter = AbstractAuthOptServiceAdapter.Instance;
             _currentLevel = _recursiveLevel = _recursiveLevel + 1;
+            _preScope = _current;
             if (authItemInfo == null)
                 return;
 
             SessionContext context = DataContextManager.SessionContext;
 
-            _preScope = _current;
             _current = this;
             _permissionDataScope = new PermissionCheckDataScope();
 
@@ -149,9 +149,10 @@ namespace VALRELIO.Auth.Permission
                         string bizCompDesc = bizFormInfo.Alias.ToString();
                         string authDesc = authItemInfo.Alias.ToString();
 
-                        logger.WriteTraceLog(LogLevel.INFO, string.Format("当前用户【{0}】没有执行【{1}.{2}】的功能权限", context.UserName, bizFormInfo.FullName, authItemInfo.Name));
+                        logger.WriteTraceLog(LogLevel.INFO, string.Format("当前用户【{0}】没有执行【{1}.{2}】的功能权限", context?.UserName, bizFormInfo.FullName, authItemInfo.Name));
+                        Dispose();
 
-                        throw new VALRELIOPermissionException(PermissionErrorCode.HAS_NO_PERMISSION, context.UserName,
+                        throw new VALRELIOPermissionException(PermissionErrorCode.HAS_NO_PERMISSION, context?.UserName,
                               String.IsNullOrWhiteSpace(bizCompDesc) ? bizFormInfo.FullName : bizCompDesc, String.IsNullOrWhiteSpace(authDesc) ? authItemInfo.Name : authDesc);
                     }
                     LoadPermissionData(pcinfo);
