@@ -43,8 +43,7 @@ namespace VALRELIO.Auth.Permission.Tests
                 .Add(AuthConditionRelation.OR, C("Dept.Name", AuthConditionRelation.Equal, "Sales")));
             SignIn("names");
             criteria = Query("Demo.OrderQuery");
-            join = Regex.Match(criteria.JoinSneppet, "^inner join dept as \"(pmi-?\\d+)\" on \"o\".dept_code = \"\\1\".code\\s*$");
-            Assert.True(join.Success, criteria.JoinSneppet);
+            Assert.Equal(join.Value, criteria.JoinSneppet);
             Assert.Equal("\"" + join.Groups[1].Value + "\".code = 'D1' OR \"" + join.Groups[1].Value + "\".name = 'Sales'", criteria.Condition.ToString());
         }
 
