@@ -121,7 +121,7 @@ namespace VALRELIO.Auth.Permission
             IExtendConditionInfo condition = null;
             if (value == null)
             {
-                throw new VALRELIOPermissionErrorsException("000002$CRITERIA_IS_NOT_ALLOWED_NULL");
+                throw new VALRELIOPermissionErrorsException(PermissionErrorsErrorCode.CRITERIA_IS_NOT_ALLOWED_NULL);
             }
             if (value is IExtendConditionInfo)
             {

@@ -330,7 +330,7 @@ namespace VALRELIO.Auth.Permission.Impl
             }
 
             logger.WriteTraceLog(LogLevel.DEBUG, string.Format("数据权限检查不支持的数据对象: {0}", value));
-            throw new VALRELIOPermissionErrorsException("000001$NOT_SUPPORT_CHECKED_VALUE", value);
+            throw new VALRELIOPermissionErrorsException(PermissionErrorsErrorCode.NOT_SUPPORT_CHECKED_VALUE, value);
         }
 
         /// <summary>
@@ -349,7 +349,7 @@ namespace VALRELIO.Auth.Permission.Impl
             if (pd == null || pd.ScriptCondition == null)
                 return DefaultResult;
 
-            IScriptEngine engine = ScriptEngineManager.Manager.GetScriptEngine("filterEngine", true);
+            IScriptEngine engine = ScriptEngineManager.Manager.GetScriptEngine(PermissionUtils.ScriptEngineName, true);
             IScriptContext context = ScriptEngineManager.Manager.CreateContext();
             context.AllowClr = true;
             context.SetParameter("entity", entity);
@@ -382,7 +382,7 @@ namespace VALRELIO.Auth.Permission.Impl
                 if (throwOnFailure)
                 {
                     SessionContext sc = DataContextManager.SessionContext;
-                    throw new VALRELIOPermissionException("000002$HAS_NO_DATA_PERMISSION", sc.UserName);
+                    throw new VALRELIOPermissionException(PermissionErrorCode.HAS_NO_DATA_PERMISSION, sc.UserName);
                 }
                 else
                 {
@@ -583,7 +583,7 @@ namespace VALRELIO.Auth.Permission.Impl
                 if (throwOnFailure)
                 {
                     SessionContext sc = DataContextManager.SessionContext;
-                    throw new VALRELIOPermissionException("000002$HAS_NO_DATA_PERMISSION", sc.UserName);
+                    throw new VALRELIOPermissionException(PermissionErrorCode.HAS_NO_DATA_PERMISSION, sc.UserName);
                 }
                 else
                 {
