@@ -1,4 +1,11 @@
 using System;
+using VALRELIO.Auth.Service;
+using VALRELIO.Runtime.Common.Logging;
+using VALRELIO.Runtime.DataObject.Enums;
+using VALRELIO.Runtime.Metadata.Engine;
+using VALRELIO.Runtime.Metadata.Model;
+using VALRELIO.Runtime.Metadata.Model.Entity;
+using VALRELIO.Runtime.Scripts;
 
 namespace VALRELIO.Auth.Permission
 {
@@ -23,7 +30,7 @@ namespace VALRELIO.Auth.Permission
     /// </summary>
     internal abstract class AuthorizeTranslator
     {
-        private static VALRELIO.Runtime.Common.Logging.IGTPLog logger = VALRELIO.Runtime.Common.Logging.VALRELIOLogManager.GetLogger<AuthorizeTranslator>();
+        private static IGTPLog logger = VALRELIOLogManager.GetLogger<AuthorizeTranslator>();
 
         /// <summary>
         /// 表达式相关值前缀
@@ -33,15 +40,15 @@ namespace VALRELIO.Auth.Permission
         /// <summary>
         /// 获得真实的值,支持加减法运算[暂时只支持既有属性和枚举值,如果不是关联核心主数据或者不是数值,则抛出异常]
         /// </summary>
-        protected static object GetConditionValue(VALRELIO.Auth.Service.AuthorizeCondition condition)
+        protected static object GetConditionValue(AuthorizeCondition condition)
         {
             string rawValue = condition.GetConditionValue();
             object value = null;
 
-            VALRELIO.Runtime.Metadata.Model.Entity.IPersistentEntityInfo entityInfo = VALRELIO.Runtime.Metadata.Engine.MetadataEngineFactory.Engine.GetObject<VALRELIO.Runtime.Metadata.Model.Entity.IPersistentEntityInfo>(condition.Root.TypeName);
-            VALRELIO.Runtime.Metadata.Model.Entity.IColumnMappingPropertyDescriptor descriptor = VALRELIO.Auth.Permission.PersistentUtility.GetColumnMapDescriptor(entityInfo, condition.Operater);
+            IPersistentEntityInfo entityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(condition.Root.TypeName);
+            IColumnMappingPropertyDescriptor descriptor = PersistentUtility.GetColumnMapDescriptor(entityInfo, condition.Operater);
 
-            VALRELIO.Runtime.Scripts.IScriptEngine engine = VALRELIO.Runtime.Scripts.ScriptEngineManager.Manager.GetScriptEngine("filterEngine", true);
+            IScriptEngine engine = ScriptEngineManager.Manager.GetScriptEngine(PermissionUtils.ScriptEngineName, true);
 
             if (condition.IsVariableCondition)
             {
@@ -51,9 +58,9 @@ namespace VALRELIO.Auth.Permission
             {
                 switch (condition.OP)
                 {
-                    case VALRELIO.Auth.Service.AuthConditionRelation.In:
-                    case VALRELIO.Auth.Service.AuthConditionRelation.NotIn:
-                    case VALRELIO.Auth.Service.AuthConditionRelation.Test:
+                    case AuthConditionRelation.In:
+                    case AuthConditionRelation.NotIn:
+                    case AuthConditionRelation.Test:
                         String[] rawValues = rawValue.Split(',');
                         object[] values = new object[rawValues.Length];
                         for (int i = 0; i < rawValues.Length; i++)
@@ -62,7 +69,7 @@ namespace VALRELIO.Auth.Permission
                         }
                         value = values;
                         break;
-                    case VALRELIO.Auth.Service.AuthConditionRelation.Extended:
+                    case AuthConditionRelation.Extended:
                         {
                             value = engine.Run(null, rawValue);
                         }
@@ -78,44 +85,44 @@ namespace VALRELIO.Auth.Permission
         /// <summary>
         /// 获得真实的值,支持加减法运算[暂时只支持既有属性和枚举值,如果不是关联核心主数据或者不是数值,则抛出异常]
         /// </summary>
-        protected static object GetConditionValue(VALRELIO.Runtime.Metadata.Model.Entity.IColumnMappingPropertyDescriptor descriptor, string rawValue)
+        protected static object GetConditionValue(IColumnMappingPropertyDescriptor descriptor, string rawValue)
         {
             if (rawValue.StartsWith(EXPR_PREFIX))
             {
                 string rawExpr = rawValue.Substring(EXPR_PREFIX.Length);
-                VALRELIO.Runtime.Scripts.IScriptEngine engine = VALRELIO.Runtime.Scripts.ScriptEngineManager.Manager.GetScriptEngine("filterEngine", true);
+                IScriptEngine engine = ScriptEngineManager.Manager.GetScriptEngine(PermissionUtils.ScriptEngineName, true);
                 return engine.Run(null, rawExpr);
             }
 
             object value = null;
-            VALRELIO.Runtime.Metadata.Model.DataType dataType = descriptor.DataType;
+            DataType dataType = descriptor.DataType;
             switch (dataType.BasicType)
             {
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.LiteralType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.IntType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.LongType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.DecimalType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.BooleanType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.DateTimeType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.GUIDType:
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.StringType:
+                case BasicDataType.LiteralType:
+                case BasicDataType.IntType:
+                case BasicDataType.LongType:
+                case BasicDataType.DecimalType:
+                case BasicDataType.BooleanType:
+                case BasicDataType.DateTimeType:
+                case BasicDataType.GUIDType:
+                case BasicDataType.StringType:
                     value = ConvertToCLRType(rawValue, dataType.BasicRuntimeType);
                     break;
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.EnumType:
+                case BasicDataType.EnumType:
                     value = ConvertToVALRELIOEnum(rawValue, descriptor.DataType.FullTypeName);
                     break;
 
-                case VALRELIO.Runtime.Metadata.Model.BasicDataType.EntityType:
+                case BasicDataType.EntityType:
                     if (descriptor.DataType.IsCollection)
-                        throw new System.NotSupportedException();
+                        throw new NotSupportedException();
 
-                    VALRELIO.Runtime.Metadata.Model.Entity.ILinkPropertyInfo linkPropertyInfo = descriptor as VALRELIO.Runtime.Metadata.Model.Entity.ILinkPropertyInfo;
-                    VALRELIO.Runtime.Metadata.Model.Entity.IEntityInfo subEntityInfo = linkPropertyInfo.OppositeEntity;
-                    VALRELIO.Runtime.Metadata.Model.Entity.IPropertyInfo keyInfo = subEntityInfo[subEntityInfo.EntityKey.PropertyName];
+                    ILinkPropertyInfo linkPropertyInfo = descriptor as ILinkPropertyInfo;
+                    IEntityInfo subEntityInfo = linkPropertyInfo.OppositeEntity;
+                    IPropertyInfo keyInfo = subEntityInfo[subEntityInfo.EntityKey.PropertyName];
                     value = ConvertToCLRType(rawValue, keyInfo.DataType.BasicRuntimeType);
                     break;
                 default:
-                    throw new System.NotSupportedException();
+                    throw new NotSupportedException();
             }
 
             return value;
@@ -135,14 +142,14 @@ namespace VALRELIO.Auth.Permission
             }
             catch (FormatException fe)
             {
-                throw new VALRELIOPermissionException(fe, "000003$CONVERT_PERMISSION_FILTER_FAILURE", rawValue, targetType.FullName);
+                throw new VALRELIOPermissionException(fe, PermissionErrorCode.CONVERT_PERMISSION_FILTER_FAILURE, rawValue, targetType.FullName);
             }
             return value;
         }
 
         private static object ConvertToVALRELIOEnum(string rawValue, string enumTypeName)
         {
-            return VALRELIO.Runtime.DataObject.Enums.EnumFactory.ValueOf(enumTypeName, rawValue);
+            return EnumFactory.ValueOf(enumTypeName, rawValue);
         }
     }
 }
