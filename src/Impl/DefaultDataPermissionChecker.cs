@@ -445,7 +445,7 @@ namespace VALRELIO.Auth.Permission.Impl
                     if (linkValue != null && data.IsModify==false)
                     {
                         IEntityKey key = ((IEntity)linkValue).GetEntityKey();
-                        string keyPropertyName = ((IPersistentEntityInfo)VALRELIO.Runtime.Metadata.Engine.MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(key.EntityName)).EntityKey.PropertyName;
+                        string keyPropertyName = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(key.EntityName).EntityKey.PropertyName;
                         if (data.checkFormMain)
                         {
                             keyPropertyName = data.linkPropertyName + "." + keyPropertyName;
@@ -458,7 +458,7 @@ namespace VALRELIO.Auth.Permission.Impl
                         //外行传输
                         if (entity.GetEntityKey() != null)
                         {
-                            string keyPropertyName = ((IPersistentEntityInfo)VALRELIO.Runtime.Metadata.Engine.MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName())).EntityKey.PropertyName;
+                            string keyPropertyName = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName()).EntityKey.PropertyName;
 
                             filter = filter & Filter.Equal(keyPropertyName, entity.GetEntityKey().Value);
                         }
@@ -468,7 +468,7 @@ namespace VALRELIO.Auth.Permission.Impl
                     {
                         if (entity.GetEntityKey() != null)
                         {
-                            string keyPropertyName = ((IPersistentEntityInfo)VALRELIO.Runtime.Metadata.Engine.MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName())).EntityKey.PropertyName;
+                            string keyPropertyName = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName()).EntityKey.PropertyName;
 
                             filter = filter & Filter.Equal(keyPropertyName, entity.GetEntityKey().Value);
                         }

@@ -131,11 +131,11 @@ namespace VALRELIO.Auth.Permission.Impl
                     {
                         if (propertyPath.IndexOf(".") > 0)
                         {
-                            return propertyPath.Replace(prop + ".", "") + "." + entityInfo.EntityKey.PropertyName; ;
+                            return propertyPath.Replace(prop + ".", "") + "." + entityInfo.EntityKey.PropertyName;
                         }
                         else
                         {
-                            return propertyPath.Replace(prop, "") + entityInfo.EntityKey.PropertyName; ;
+                            return propertyPath.Replace(prop, "") + entityInfo.EntityKey.PropertyName;
                         }
                     }
                 }
@@ -231,8 +231,7 @@ namespace VALRELIO.Auth.Permission.Impl
 
             private static GroupFilterType GetGroupFilterType(AuthConditionRelation relation)
             {
-                AuthConditionRelation relation2 = relation;
-                if (relation2 != AuthConditionRelation.AND)
+                if (relation != AuthConditionRelation.AND)
                 {
                     return GroupFilterType.OR;
                 }

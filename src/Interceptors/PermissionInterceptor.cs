@@ -119,15 +119,13 @@ namespace VALRELIO.Auth.Permission.Interceptors
                                     int paramIndex = paramAuthInfo.ParameterIndex;
                                     object value = invocation.Arguments[paramIndex];
 
-                                    string metadataType = ((IService)_target).GetMetadataName();
-
                                     if (authItemInfo.Label == AuthItemLabel.Query)
                                     {
-                                        PermissionUtils.AppendPermissionConditionForRead(metadataType, value);
+                                        PermissionUtils.AppendPermissionConditionForRead(metadataName, value);
                                     }
                                     else
                                     {
-                                        PermissionUtils.CheckDataOperationPermission(metadataType, value, true);
+                                        PermissionUtils.CheckDataOperationPermission(metadataName, value, true);
                                     }
                                 }
                             }
