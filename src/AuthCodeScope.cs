@@ -184,10 +184,10 @@ namespace VALRELIO.Auth.Permission
         /// <param name="rootObject"></param>
         private static void MetadataVisitCallback(IRootMetadataObject rootObject, ref bool cancel)
         {
-            var l = rootObject as IBizFormInfo;
-            if (l != null)
+            var bizFormInfo = rootObject as IBizFormInfo;
+            if (bizFormInfo != null)
             {
-                ProcessAuthItem(l);
+                ProcessAuthItem(bizFormInfo);
             }
         }
 

@@ -11,37 +11,37 @@ namespace VALRELIO.Auth.Permission.Impl
 {
     internal class ComplexCheckData
     {
-        private bool isModify;
+        private bool _isModify;
 
         internal ComplexCheckData()
         {
             
         }
 
-        internal ComplexCheckData(AuthorizeCondition authcondition, PropertysCheckInfo pcinfo, object value, PermissionCheckDataBuilder pcd, bool isModify)
+        internal ComplexCheckData(AuthorizeCondition authcondition, PropertysCheckInfo pcinfo, object value, PermissionCheckDataBuilder builder, bool isModify)
         {
-            this.isModify = isModify;
+            _isModify = isModify;
             FullPropertyPath = authcondition.Operater;
-            MainEntityInfo = pcd.Entity;
+            MainEntityInfo = builder.Entity;
             string key = FullPropertyPath.IndexOf(".") > 0 ? FullPropertyPath.Substring(0, FullPropertyPath.IndexOf(".")) : FullPropertyPath;
-            if(pcd.Entity.GetAllLinkProperties().Select(e => e.Name).Contains(key))
+            if(builder.Entity.GetAllLinkProperties().Select(e => e.Name).Contains(key))
             {
-                linkPropertyName = key;
-                isLinkProperty = true;
-                if(pcinfo != null && !pcinfo.ChangePropertyNames.Contains(linkPropertyName))
+                LinkPropertyName = key;
+                IsLinkProperty = true;
+                if(pcinfo != null && !pcinfo.ChangePropertyNames.Contains(LinkPropertyName))
                 {
-                    checkFormMain = true;
+                    CheckFromMain = true;
                     CheckPropertyPath = FullPropertyPath;
                 }
                 else
                 {
-                    CheckEntityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(pcd.Entity[linkPropertyName].DataType.FullTypeName);
-                    CheckPropertyPath = getCheckPropertyPath(FullPropertyPath, pcd.Entity, authcondition.OP);
+                    CheckEntityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(builder.Entity[LinkPropertyName].DataType.FullTypeName);
+                    CheckPropertyPath = GetCheckPropertyPath(FullPropertyPath, builder.Entity, authcondition.OP);
                 }
             }
             else
             {
-                checkFormMain = true;
+                CheckFromMain = true;
                 CheckPropertyPath = FullPropertyPath;
             }
             if(authcondition.OP == AuthConditionRelation.StudyExpression )
@@ -50,7 +50,7 @@ namespace VALRELIO.Auth.Permission.Impl
                 MainFilter = pfilter.ToFilter(FullPropertyPath);
 
                 PartialFilter pfilterCheck = new PartialFilter((PartialFilter)value);
-                if(isLinkProperty && !checkFormMain)
+                if(IsLinkProperty && !CheckFromMain)
                     CheckFilter = pfilterCheck.ToFilter();
                 else
                     CheckFilter = pfilterCheck.ToFilter(CheckPropertyPath);
@@ -63,7 +63,7 @@ namespace VALRELIO.Auth.Permission.Impl
             }
         }
 
-        private static string getCheckPropertyPath(string fullpath, IPersistentEntityInfo entityInfo, AuthConditionRelation op)
+        private static string GetCheckPropertyPath(string fullpath, IPersistentEntityInfo entityInfo, AuthConditionRelation op)
         {
             IPropertyInfo property = null;
             var arrayPath = fullpath.Split('.');
@@ -101,13 +101,13 @@ namespace VALRELIO.Auth.Permission.Impl
         public Filter CheckFilter { get; set; }
         public string FullPropertyPath { get; set; }
         public string CheckPropertyPath { get; set; }
-        public bool checkFormMain {get;set;}
+        public bool CheckFromMain {get;set;}
         public string DataKey { get; set; }
-        public bool isLinkProperty {get;set;}
-        public string linkPropertyName {get;set;}
+        public bool IsLinkProperty {get;set;}
+        public string LinkPropertyName {get;set;}
         public bool IsModify
         {
-            get { return this.isModify; }
+            get { return _isModify; }
         }
     }
 }

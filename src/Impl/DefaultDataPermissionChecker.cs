@@ -426,12 +426,12 @@ namespace VALRELIO.Auth.Permission.Impl
                     //检查取值是否为予更新的值
                     var value = PersistentUtility.GetEntityValue(entity, data.FullPropertyPath);
                     object linkValue = null;
-                    if (data.isLinkProperty)
+                    if (data.IsLinkProperty)
                     {
-                        linkValue = PersistentUtility.GetEntityValue(entity, data.linkPropertyName);
+                        linkValue = PersistentUtility.GetEntityValue(entity, data.LinkPropertyName);
                     }
                     
-                    Filter filter = data.checkFormMain ? data.MainFilter : data.CheckFilter;
+                    Filter filter = data.CheckFromMain ? data.MainFilter : data.CheckFilter;
                     //主数据取值，进行条件检查逻辑
                     if (value != null && data.IsModify == false)
                     {
@@ -446,9 +446,9 @@ namespace VALRELIO.Auth.Permission.Impl
                     {
                         IEntityKey key = ((IEntity)linkValue).GetEntityKey();
                         string keyPropertyName = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(key.EntityName).EntityKey.PropertyName;
-                        if (data.checkFormMain)
+                        if (data.CheckFromMain)
                         {
-                            keyPropertyName = data.linkPropertyName + "." + keyPropertyName;
+                            keyPropertyName = data.LinkPropertyName + "." + keyPropertyName;
                         }
 
                         filter = filter & Filter.Equal(keyPropertyName, key.Value);
@@ -477,7 +477,7 @@ namespace VALRELIO.Auth.Permission.Impl
                     Criteria ctx = new Criteria();
                     ctx.SetFilter(filter);
                     IEntityQuery queryObj = null;
-                    if(data.checkFormMain)
+                    if(data.CheckFromMain)
                     {
                         queryObj = (IEntityQuery)ctx.ToQuery(data.MainEntityInfo, false, "default");
                     }

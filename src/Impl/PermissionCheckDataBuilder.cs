@@ -86,14 +86,14 @@ namespace VALRELIO.Auth.Permission.Impl
         /// <summary>
         /// 复杂权限匹配
         /// </summary>
-        /// <param name="pcd"></param>
+        /// <param name="checkData"></param>
         /// <returns></returns>
-        public string AddComplextChecking(ComplexCheckData pcd)
+        public string AddComplexChecking(ComplexCheckData checkData)
         {
-            var key = pcd.CheckPropertyPath + _complexCheckingData.Count;
+            var key = checkData.CheckPropertyPath + _complexCheckingData.Count;
 
-            pcd.DataKey = key;
-            _complexCheckingData.Add(pcd);
+            checkData.DataKey = key;
+            _complexCheckingData.Add(checkData);
 
             return key;
         }

@@ -23,16 +23,16 @@ namespace VALRELIO.Auth.Permission.Impl
         private List<string> _complexCheckPropertyNames;
         private List<string> _linkPropertyNames;
         private List<string> _changePropertyNames;
-        private VALRELIOEntity value;
+        private VALRELIOEntity _value;
 
         public VALRELIOEntity Value
         {
-            get { return value; }
+            get { return _value; }
         }
 
         public PropertysCheckInfo(VALRELIOEntity entity)
         {
-            this.value = entity;
+            _value = entity;
             IPersistentEntityInfo entityInfo = MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(entity.GetTypeName());
 
             _changePropertyNames = entity.GetChangeSummary().ChangedProperties.ToList();
@@ -62,7 +62,7 @@ namespace VALRELIO.Auth.Permission.Impl
 
         }
 
-        internal void AddsimpleCheckPropertyName(string propertyName)
+        internal void AddSimpleCheckPropertyName(string propertyName)
         {
             _simpleCheckPropertyNames.Add(propertyName);
         }
@@ -93,28 +93,28 @@ namespace VALRELIO.Auth.Permission.Impl
         }
 
 
-        internal IPersistentEntityInfo GetEntityInfo(PermissionCheckDataBuilder bcd, string conditionOpreator)
+        internal IPersistentEntityInfo GetEntityInfo(PermissionCheckDataBuilder builder, string conditionOperator)
         {
 
-            string prop = conditionOpreator.IndexOf(".") > 0
-                              ? conditionOpreator.Substring(0, conditionOpreator.IndexOf("."))
-                              : conditionOpreator;
+            string prop = conditionOperator.IndexOf(".") > 0
+                              ? conditionOperator.Substring(0, conditionOperator.IndexOf("."))
+                              : conditionOperator;
             if (!_linkPropertyNames.Contains(prop))
             {
                 prop = null;
             }
             if (prop != null && _changePropertyNames.Contains(prop))
             {
-                return MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(bcd.Entity[prop].DataType.FullTypeName);
+                return MetadataEngineFactory.Engine.GetObject<IPersistentEntityInfo>(builder.Entity[prop].DataType.FullTypeName);
             }
             else
             {
-                return bcd.Entity;
+                return builder.Entity;
             }
         }
     
 
-        internal static string getKeyNameByName(IPersistentEntityInfo entityInfo,string propertyPath)
+        internal static string GetKeyNameByName(IPersistentEntityInfo entityInfo,string propertyPath)
         {
             IPropertyInfo propertyInfo = null;
             string[] propertyPaths = propertyPath.Split('.');
@@ -240,35 +240,35 @@ namespace VALRELIO.Auth.Permission.Impl
 
             private Filter TranslateAuthorizeCondition(AuthorizeCondition condition, PermissionCheckDataBuilder builder,PropertysCheckInfo pcinfo)
             {
-                bool SimpleChecking = false;
+                bool simpleChecking = false;
                 switch (condition.OP)
                 {
                     case AuthConditionRelation.BEYOND:
                     case AuthConditionRelation.InterSect:
                     case AuthConditionRelation.NotOperator:
                         {
-                            SimpleChecking = false;
+                            simpleChecking = false;
                             break;
                         }
                     default:
                         {
-                            SimpleChecking = true;
+                            simpleChecking = true;
                             break;
                         }
                 }
 
                 if (pcinfo != null && pcinfo.Value.GetEntityState() == EntityState.Deleted)
                 {
-                    SimpleChecking = false;
+                    simpleChecking = false;
                 }
 
                 string propertyName = condition.Operater;
 
-                DateTime now1 = DateTime.Now;
+                DateTime startTime = DateTime.Now;
                 var sessionId = logger.BeginWriteTraceLog(LogLevel.DEBUG, "开始获取脚本引擎函数数据");
                 object value = GetConditionValue(condition);
-                logger.EndWriteTraceLog(sessionId, LogLevel.DEBUG, m => m("获取脚本引擎数据结束.耗时:{0}", DateTime.Now - now1));
-                if (SimpleChecking)
+                logger.EndWriteTraceLog(sessionId, LogLevel.DEBUG, m => m("获取脚本引擎数据结束.耗时:{0}", DateTime.Now - startTime));
+                if (simpleChecking)
                 {
                     int argIndex = builder.ArgumentCount;
                     builder.AppendExpression(string.Format(" checkPermission(entity, '{0}', param{1}, param{2}) ", condition.Operater, argIndex, argIndex + 1));
@@ -283,7 +283,7 @@ namespace VALRELIO.Auth.Permission.Impl
                         deletedLabelChecking = true;
                     }
                     ComplexCheckData complexCheckData = new ComplexCheckData(condition, pcinfo, value, builder, deletedLabelChecking);
-                    var key = builder.AddComplextChecking(complexCheckData);
+                    var key = builder.AddComplexChecking(complexCheckData);
                     builder.AppendExpression(string.Format("results['{0}']", key));
                 }
 
