@@ -128,7 +128,7 @@ namespace VALRELIO.Auth.Permission.Caching
     /// UI对象授权的Key
     /// <para>UI对象级权限的Key，用于Page和Area的显隐判断</para>
     /// </summary>
-    [DebuggerDisplay("UIActionAuthKey: [{BizComponentName}, {MetadataName}, {ActionName}, {State}]")]
+    [DebuggerDisplay("UIObjectAuthKey: [{BizComponentName}, {PageName}, {PageAction}, {PageState}]")]
     public class UIObjectAuthKey : AuthKey
     {
         /// <summary>
