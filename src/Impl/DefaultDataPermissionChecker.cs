@@ -111,11 +111,11 @@ namespace VALRELIO.Auth.Permission.Impl
                 IDictionary<string, string> aliasMap = new Dictionary<string, string>();
                 IDictionary<string, string> propertyPathAliasMap = new Dictionary<string, string>();
 
-                IList<PermissionJoinSnippetInfo> permisionSnippetList = GetPermissionJoinSnippetInfo(queryInfo, aliasMap, propertyPathAliasMap, pd);
+                IList<PermissionJoinSnippetInfo> permissionSnippetList = GetPermissionJoinSnippetInfo(queryInfo, aliasMap, propertyPathAliasMap, pd);
                 string joinString = null;
-                if (permisionSnippetList != null)
+                if (permissionSnippetList != null)
                 {
-                    joinString = GetPermissionJoinString(permisionSnippetList, aliasMap, propertyPathAliasMap);
+                    joinString = GetPermissionJoinString(permissionSnippetList, aliasMap, propertyPathAliasMap);
                 }
 
                 condition = pd != null ? pd.Condition : null;
@@ -159,19 +159,19 @@ namespace VALRELIO.Auth.Permission.Impl
                 IPersistentEntityInfo parentEntityInfo = info.ParentEntityInfo;
                 string[] sections = info.OperatorSections;
                 string parentAlias = null;
-                StringBuilder pathBuider = new StringBuilder(info.ParentPropertyPath, 500);
+                StringBuilder pathBuilder = new StringBuilder(info.ParentPropertyPath, 500);
                 string parentPath = info.ParentPropertyPath;
                 for (int i = info.StartIndex; i < sections.Length; i++)
                 {
-                    if (pathBuider.Length > 0)
-                        pathBuider.Append(".");
+                    if (pathBuilder.Length > 0)
+                        pathBuilder.Append(".");
                     string section = sections[i];
                     if (!aliasMap.TryGetValue(parentPath, out parentAlias))
                     {
                         parentAlias = info.ParentAlias; //原始的
                     }
-                    pathBuider.Append(section);
-                    parentPath = pathBuider.ToString();
+                    pathBuilder.Append(section);
+                    parentPath = pathBuilder.ToString();
                     string propertyColumn = null;
                     IPropertyInfo propertyInfo = parentEntityInfo[section];
                     if (!propertyPathAliasMap.ContainsKey(parentPath))
